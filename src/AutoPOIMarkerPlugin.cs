@@ -136,7 +136,7 @@ public sealed class AutoPOIMarkerPlugin : BaseUnityPlugin
     /// <summary>
     /// Instance is cleared only if it still points to this object.
     /// </summary>
-    private void OnDestroy() { if (Instance == this) Instance = null; _harmony?.UnpatchSelf(); }
+    private void OnDestroy() { if (Instance == this) Instance = null; _harmony?.UnpatchAll(PluginGuid); }
     private void DebugLog(string message) { if (EnableDebugLogging != null && EnableDebugLogging.Value) Logger.LogInfo("[POI Debug] " + message); }
 
     private void Update()
