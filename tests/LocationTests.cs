@@ -6,7 +6,7 @@ using Biome = Heightmap.Biome;
 
 public class LocationTests : World
 {
-    private int Scans => Output.Split('\n').Count(line => line.Contains("[Info   :Auto POI Marker] [POI Debug] Scan at"));
+    private int Scans => Lines("[Info   :Auto POI Marker] [POI Debug] Scan at");
 
     [Fact]
     public void WalkingPastWorldLocationsPinsAndAnnouncesEachEnabledOneOnce()

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using BepInEx;
@@ -29,7 +30,7 @@ public abstract class World : IDisposable
     }
 
     protected string ConfigFile => Path.Combine(Paths.ConfigPath, AutoPOIMarkerPlugin.PluginGuid + ".cfg");
-    protected static System.Collections.Generic.List<Minimap.PinData> Pins => Minimap.instance.m_pins;
+    protected static List<Minimap.PinData> Pins => Minimap.instance.m_pins;
     protected string Output => _output.ToString();
 
     protected void Load() => Plugin = new GameObject("BepInEx_Manager").AddComponent<AutoPOIMarkerPlugin>();
@@ -60,7 +61,8 @@ public abstract class World : IDisposable
 
     protected string[] PinNames => Pins.Select(pin => pin.m_name).ToArray();
     protected Minimap.PinData Pin(string name) => Assert.Single(Pins, pin => pin.m_name == name);
-    protected int Messages(string text) => Output.Split(Environment.NewLine).Count(line => line == "[Center] " + text);
+    protected int Lines(string text) => Output.Split(Environment.NewLine).Count(line => line.Contains(text));
+    protected int Messages(string text) => Lines("[Center] " + text);
 
     public void Dispose()
     {
