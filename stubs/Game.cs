@@ -115,7 +115,7 @@ public class Minimap : MonoBehaviour
 public class MessageHud : MonoBehaviour
 {
     public static MessageHud instance;
-    public enum MessageType { TopLeft, Center }
+    public enum MessageType { Center }
     private void Awake() => instance = this;
     public void ShowMessage(MessageType type, string text) => System.Console.WriteLine("[" + type + "] " + text);
 }
@@ -164,11 +164,8 @@ public class ZDO
 
 public class ZDOMan
 {
-    public static ZDOMan instance;
     private readonly Dictionary<ZDOID, ZDO> m_objectsByID = new Dictionary<ZDOID, ZDO>();
     private uint m_nextID;
-
-    public ZDOMan() => instance = this;
 
     public ZDO CreateNewZDO(Vector3 position, int prefab)
     {
@@ -196,10 +193,7 @@ public class ZNetView : MonoBehaviour
 
 public class ZNetScene : MonoBehaviour
 {
-    public static ZNetScene instance;
     private readonly Dictionary<int, GameObject> m_namedPrefabs = new Dictionary<int, GameObject>();
-
-    private void Awake() => instance = this;
 
     /// <summary>Registers a prefab (an inactive object) and returns the hash that ZDOs name it by.</summary>
     public int AddPrefab(GameObject prefab)
