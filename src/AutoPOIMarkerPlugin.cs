@@ -532,9 +532,9 @@ public sealed class AutoPOIMarkerPlugin : BaseUnityPlugin
         biome = ResolveLocationBiome(sourceName, prefabName, biome);
         var cached = new CachedLocation { SourceName = sourceName, PrefabName = prefabName, Position = position, IsDungeon = IsDungeon(sourceName, prefabName), Biome = biome };
         _networkLocationCount++; DebugLog(string.Format(CultureInfo.InvariantCulture, "Registered server location '{0}' / '{1}' at ({2:0}, {3:0}), biome={4}, dungeon={5}, accepted={6}.", sourceName, prefabName, position.x, position.z, biome, cached.IsDungeon, ShouldTrack(cached)));
-        // Before the first index build there is no grid, so the location is queued and added when
-        // the grid is created.
-        if (_locationBuckets == null) { _pendingNetworkLocations.Add(cached); RequestScan(); return; }
+        // Until the grid of the current world session exists, the location is queued and added when
+        // that grid is created.
+        if (_locationBuckets == null || !ReferenceEquals(_indexedZoneSystem, ZoneSystem.instance)) { _pendingNetworkLocations.Add(cached); RequestScan(); return; }
         AddCachedLocation(cached); RequestScan();
     }
     private void RequestScan() => _scanRequested = true;
@@ -637,7 +637,7 @@ public sealed class AutoPOIMarkerPlugin : BaseUnityPlugin
         if (AdditionalPoiNames == null || string.IsNullOrWhiteSpace(AdditionalPoiNames.Value)) return false;
         string name = GetSearchText(location.SourceName, location.PrefabName);
         foreach (string fragment in AdditionalPoiNames.Value.Split(new[] { ',', ';' }, StringSplitOptions.RemoveEmptyEntries))
-            if (name.IndexOf(fragment.Trim(), StringComparison.OrdinalIgnoreCase) >= 0) return true;
+            if (!string.IsNullOrWhiteSpace(fragment) && name.IndexOf(fragment.Trim(), StringComparison.OrdinalIgnoreCase) >= 0) return true;
         return false;
     }
     private static string GetSearchText(string sourceName, string prefabName)

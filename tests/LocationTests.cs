@@ -31,7 +31,7 @@ public class LocationTests : World
         AddLocation("LeviathanLava", Biome.Ocean, 90f, 0f); AddLocation("TrollCave02", Biome.BlackForest, 60f, 0f);
         AddLocation("LeviathanLava", Biome.Ocean, -480f, 0f);
         Load();
-        MarkTraders.Value = true; MarkBosses.Value = true; AdditionalPoiNames.Value = "Shipwreck; Runestone, Infested";
+        MarkTraders.Value = true; MarkBosses.Value = true; AdditionalPoiNames.Value = "Shipwreck; Runestone, Infested, ";
         At(0f);
         Assert.Equal(new[] { "Crypt", "Eikthyrnir", "Flametal Ore Vein", "Haldor", "Runestone Meadows" }, PinNames.OrderBy(name => name));
 

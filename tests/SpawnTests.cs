@@ -33,6 +33,12 @@ public class SpawnTests : World
         At(0f);
         Assert.Equal(new[] { "Crypt", "Sunken Crypt" }, PinNames);
         Assert.Equal(1, Messages("Sunken Crypt found!"));
+
+        // The next world session: its locations can spawn before its player exists.
+        Object.Destroy(Player.m_localPlayer.gameObject);
+        new GameObject("Next world").AddComponent<ZoneSystem>().SpawnLocation(Location("Crypt3", Biome.BlackForest), 0, new Vector3(0f, 0f, 10f));
+        Player.m_localPlayer = new GameObject("Player").AddComponent<Player>(); At(0f);
+        Assert.Equal(2, Messages("Crypt found!"));
     }
 
     [Fact]
