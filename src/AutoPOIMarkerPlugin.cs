@@ -592,13 +592,13 @@ public sealed class AutoPOIMarkerPlugin : BaseUnityPlugin
         }
         var resolved = defaultIcon; int bestLength = 0;
         // Both the source name and the prefab name are tried against each override.
-        string prefabValue = NormalizeMarkerName(sourceName), entryValue = NormalizeMarkerName(prefabName);
+        string normalizedSourceName = NormalizeMarkerName(sourceName), normalizedPrefabName = NormalizeMarkerName(prefabName);
         foreach (var configured in _markerOverrides)
         {
             // The longest matching override wins. Because only shorter names are skipped, a later
             // entry of equal length replaces an earlier one.
             if (configured.Name.Length < bestLength) continue;
-            if (MatchesMarkerPrefab(configured.Name, prefabValue) || MatchesMarkerPrefab(configured.Name, entryValue)) { resolved = configured.Icon; bestLength = configured.Name.Length; }
+            if (MatchesMarkerPrefab(configured.Name, normalizedSourceName) || MatchesMarkerPrefab(configured.Name, normalizedPrefabName)) { resolved = configured.Icon; bestLength = configured.Name.Length; }
         }
         // Matching against the display name is a fallback used only when no prefab or source name
         // matched. It needs an exact, case-insensitive match, and the last matching entry wins.
