@@ -216,10 +216,10 @@ public sealed class AutoPOIMarkerPlugin : BaseUnityPlugin
         // The cell span covers the larger Flametal radius. For example, 50 + 50 = 100 m over 128 m
         // cells gives a radius of 1 cell, which is 3×3 cells. A radius of 1000 m gives
         // ceil(1050/128) = 9, which is 19×19 cells.
-        int cellRadiusInt = Mathf.CeilToInt(flametalRadius / LocationCellSize), candidates = 0, nearby = 0, accepted = 0, pinsAdded = 0;
+        int cellRadius = Mathf.CeilToInt(flametalRadius / LocationCellSize), candidates = 0, nearby = 0, accepted = 0, pinsAdded = 0;
         var center = GetLocationCell(playerPosition);
-        for (int x = center.x - cellRadiusInt; x <= center.x + cellRadiusInt; x++)
-        for (int z = center.y - cellRadiusInt; z <= center.y + cellRadiusInt; z++)
+        for (int x = center.x - cellRadius; x <= center.x + cellRadius; x++)
+        for (int z = center.y - cellRadius; z <= center.y + cellRadius; z++)
         {
             if (!_locationBuckets.TryGetValue(new Vector2Int(x, z), out var bucket)) continue;
             foreach (var cached in bucket)
@@ -566,7 +566,7 @@ public sealed class AutoPOIMarkerPlugin : BaseUnityPlugin
     {
         string text = GetSearchText(location.SourceName, location.PrefabName);
         if (text.IndexOf("FireHole", StringComparison.OrdinalIgnoreCase) >= 0 || text.IndexOf("Surtling", StringComparison.OrdinalIgnoreCase) >= 0) return Minimap.PinType.Icon0;
-        foreach (string configured in ResourceLocationNames) if (text.IndexOf(configured, StringComparison.OrdinalIgnoreCase) >= 0) return Minimap.PinType.Icon3;
+        foreach (string resourceName in ResourceLocationNames) if (text.IndexOf(resourceName, StringComparison.OrdinalIgnoreCase) >= 0) return Minimap.PinType.Icon3;
         return Minimap.PinType.Icon2;
     }
     private Minimap.PinType ResolveMarkerIcon(string sourceName, string prefabName, string displayName, Minimap.PinType defaultIcon)
