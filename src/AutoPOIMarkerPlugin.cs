@@ -678,9 +678,8 @@ public sealed class AutoPOIMarkerPlugin : BaseUnityPlugin
         string name = sourceName + " " + prefabName;
         return name.IndexOf("InfestedTree", StringComparison.OrdinalIgnoreCase) >= 0 || name.IndexOf("Infested Tree", StringComparison.OrdinalIgnoreCase) >= 0;
     }
-    private static string MakeShortName(string rawName)
+    private static string MakeShortName(string name)
     {
-        string name = rawName;
         int separatorIndex = Math.Max(name.LastIndexOf('/'), name.LastIndexOf('\\'));
         if (separatorIndex >= 0 && separatorIndex + 1 < name.Length) name = name.Substring(separatorIndex + 1);
         name = Regex.Replace(name, "\\s*\\(Clone\\)\\s*$", string.Empty, RegexOptions.IgnoreCase);
