@@ -146,8 +146,8 @@ public sealed class AutoPOIMarkerPlugin : BaseUnityPlugin
         // Portals are scanned even while the location index is still being built.
         bool readyNow = BuildLocationIndexStep(zoneSystem); ScanKnownPortals(); if (!readyNow) return;
         IndexLoadedMineRocks();
-        // A scan runs only after moving 16 m horizontally (256 m² squared) or when a scan was
-        // requested. Vertical movement alone never triggers one.
+        // A scan runs only after moving 16 m horizontally (a squared distance of 256 m²) or when a
+        // scan was requested. Vertical movement alone never triggers one.
         var position = player.transform.position; if (!_scanRequested && _hasLastScanPosition && HorizontalDistanceSquared(position, _lastScanPosition) < RescanDistance * RescanDistance) return;
         _lastScanPosition = position; _hasLastScanPosition = true; _scanRequested = false; float radius = SanitizeRadius(DetectionRadius.Value), radiusSquared = radius * radius;
         ScanNearbyLocations(position, radius, radiusSquared);
